@@ -1,0 +1,2 @@
+global using McMaster.Extensions.CommandLineUtils;
+global using Color = SixLabors.ImageSharp.Color;
