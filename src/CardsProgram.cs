@@ -10,7 +10,7 @@ namespace Jallalio.CarWars.Commands;
 [Command("cards", Description = """
 Browse and search cards by various attributes.
 
-""", ResponseFileHandling = ResponseFileHandling.Enabled)]
+""", ResponseFileHandling = ResponseFileHandling.ParseArgsAsSpaceSeparated)]
 public class CardsProgram : ConsoleCommand
 {
     CardBrowser CardBrowser { get; }

@@ -12,7 +12,7 @@ namespace Jallalio.CarWars.Commands;
 [Command("dashboard", Description = """
 Basic management of dashboard values. The interactive option here could be useful.
 
-""", ResponseFileHandling = ResponseFileHandling.Enabled)]
+""", ResponseFileHandling = ResponseFileHandling.ParseArgsAsSpaceSeparated)]
 public class DashboardProgram : ConsoleCommand
 {
     Renderer Renderer { get; }

@@ -16,7 +16,7 @@ public enum StatType
 [Command(
 	"stats", 
 	Description = "Analysis of outcome probabilities, but mostly internal stuff. Not really useful to you.\n", 
-	ResponseFileHandling = ResponseFileHandling.Allowed)]
+	ResponseFileHandling = ResponseFileHandling.ParseArgsAsSpaceSeparated)]
 public class StatsProgram : ConsoleCommand
 {
 	DiceRoller DiceRoller

@@ -3,7 +3,7 @@ using Jallalio.CarWars.Services;
 
 namespace Jallalio.CarWars.Commands;
 
-[Command("test", ResponseFileHandling = ResponseFileHandling.Allowed, ShowInHelpText = false)]
+[Command("test", ResponseFileHandling = ResponseFileHandling.ParseArgsAsSpaceSeparated, ShowInHelpText = false)]
 public class TestProgram : ConsoleCommand
 {
 	CardBrowser Browser
@@ -42,9 +42,8 @@ public class TestProgram : ConsoleCommand
 
 		const int CARD_WIDTH = 30;
 
-		// Cards per row from console width; a window narrower than 30 columns gives zero, which
-		// Chunk rejects.
-		var size = Console.WindowWidth / CARD_WIDTH;
+		// Cards per row from console width (72 columns when there is no window), at least one.
+		var size = Math.Max(1, (Safe.Invoke(() => Console.WindowWidth).NullIfDefault() ?? 72) / CARD_WIDTH);
 		// Shuffle makes the sample differ on each run; Number caps it and fewer cards are shown if
 		// the set is smaller.
 		foreach (var cards in Browser.Cards.Shuffle().Take(Number).Select(o => o.ToTextCard(Detail, TechDisplay, Code)).Chunk(size))

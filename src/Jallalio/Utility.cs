@@ -9,13 +9,13 @@ public enum ContentAlign { Left, Center, Right }
 /// </summary>
 public static class Utility
 {
-    // Which lines a border draws: outer and inner verticals, outer and inner horizontals.
+    // Which lines a border draws: outer and inner verticals, outer and inner horizontals. None and
+    // NoVertical draw no lines: columns are only aligned; Minimal only separates columns.
     private static (bool OuterV, bool InnerV, bool OuterH, bool InnerH) Lines(Border border) => border switch
     {
         Border.Box => (true, true, true, true),
         Border.MinimalBox or Border.Clear => (true, false, true, false),
-        Border.Minimal => (false, false, true, false),
-        Border.NoVertical => (false, false, true, true),
+        Border.Minimal => (false, true, false, false),
         Border.InnerLineNoVert => (false, false, false, true),
         _ => (false, false, false, false),
     };

@@ -7,7 +7,7 @@ using Jallalio.CarWars.Services;
 namespace Jallalio.CarWars;
 
 [Command("cwsim", Description = "A game aid for Car Wars (sixth edition): builds, cards, dice, dashboards, images and simulated games.")]
-[Subcommand(typeof(RollProgram))]
+[Subcommand(typeof(CardsProgram), typeof(ListProgram), typeof(RollProgram), typeof(StatsProgram), typeof(TestProgram))]
 [HelpOption("-?|-h|--help")]
 public class Program
 {
@@ -44,6 +44,8 @@ Rules text on cards is always obfuscated: play with the real cards!
         ServiceProvider services = new ServiceCollection()
             .AddSingleton(console)
             .AddSingleton<DiceRoller>()
+            .AddSingleton<CardBrowser>()
+            .AddSingleton<CarBuilder>()
             .BuildServiceProvider();
 
         using var app = new CommandLineApplication<Program>(console);
