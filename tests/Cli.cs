@@ -17,7 +17,7 @@ public static class Cli
         TextReader stdin = Console.In;
         Console.SetIn(new StringReader(input ?? ""));
         TextWriter stdout = Console.Out;
-        Console.SetOut(new StringWriter());
+        Console.SetOut(console.Out);
         try
         {
             int code = Program.Run(args, console);

@@ -44,7 +44,7 @@ public class RollTests
     {
         string output = Cli.Out("roll", "-p", "-t", "3*", "3dB");
         Assert.Contains("Targeting: 3*", output);
-        Assert.Contains("12.50 % 3 12.50 %", output);
+        Assert.Matches(@"12.50 %\s+3\s+12.50 %", output);
         Assert.DoesNotContain("[$]", output);
         Assert.Contains("[$]", Cli.Out("roll", "-p", "2R1W"));
     }

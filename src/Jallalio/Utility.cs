@@ -33,16 +33,16 @@ public static class Utility
     public static string Join(this IEnumerable<string?> lines, string? separator = Env.NewLine) => string.Join(separator, lines);
 
     /// <summary>
-    /// Columns are padded to their widest cell and rows to their tallest. When compact is false a
-    /// space separates columns (and pads cells from vertical lines); when true cells touch.
+    /// Columns are padded to their widest cell and rows to their tallest; a space separates
+    /// columns and pads cells from vertical lines. With trimEnd, trailing spaces are cut.
     /// </summary>
-    public static IEnumerable<string> ToCellLines(this IEnumerable<IEnumerable<string?>> table, bool compact = false, Border border = Border.None, ContentAlign pad = ContentAlign.Left, bool reverseOrderHorizontal = false)
+    public static IEnumerable<string> ToCellLines(this IEnumerable<IEnumerable<string?>> table, bool trimEnd = false, Border border = Border.None, ContentAlign pad = ContentAlign.Left, bool reverseOrderHorizontal = false)
     {
         string[][][] rows = table
             .Select(r => r.Select(c => (c ?? "").Replace("\r", "").Split('\n')))
             .Select(r => (reverseOrderHorizontal ? r.Reverse() : r).ToArray())
             .ToArray();
-        if (rows.Length == 0) yield break;
+        if (rows.Length == 0) return [];
 
         int columns = rows.Max(r => r.Length);
         int[] widths = Enumerable.Range(0, columns)
@@ -50,7 +50,7 @@ public static class Utility
             .ToArray();
         var (outerV, innerV, outerH, innerH) = Lines(border);
         bool clear = border == Border.Clear;
-        string gap = compact ? "" : " ";
+        const string gap = " ";
 
         string Line(IList<string> cells, char fill, char left, char mid, char right)
         {
@@ -68,22 +68,24 @@ public static class Utility
             _ => s.PadRight(w),
         };
 
-        if (outerH) yield return Rule('┌', '┬', '┐');
+        var lines = new List<string>();
+        if (outerH) lines.Add(Rule('┌', '┬', '┐'));
         for (int r = 0; r < rows.Length; r++)
         {
-            if (r > 0 && innerH) yield return Rule('├', '┼', '┤');
+            if (r > 0 && innerH) lines.Add(Rule('├', '┼', '┤'));
             int height = rows[r].Select(c => c.Length).DefaultIfEmpty(1).Max();
             for (int l = 0; l < height; l++)
             {
                 var cells = widths.Select((w, c) => Align(c < rows[r].Length && l < rows[r][c].Length ? rows[r][c][l] : "", w)).ToArray();
-                yield return Line(cells, ' ', '│', '│', '│');
+                lines.Add(Line(cells, ' ', '│', '│', '│'));
             }
         }
-        if (outerH) yield return Rule('└', '┴', '┘');
+        if (outerH) lines.Add(Rule('└', '┴', '┘'));
+        return trimEnd ? lines.Select(o => o.TrimEnd()) : lines;
     }
 
-    public static string ToCell(this IEnumerable<IEnumerable<string?>> table, bool compact = false, Border border = Border.None) =>
-        table.ToCellLines(compact, border).Join();
+    public static string ToCell(this IEnumerable<IEnumerable<string?>> table, bool trimEnd = false, Border border = Border.None) =>
+        table.ToCellLines(trimEnd, border).Join();
 
     /// <summary>
     /// Draws the border round the text. The header is set into the top edge and the aside into the

@@ -7,7 +7,7 @@ using Jallalio.CarWars.Services;
 namespace Jallalio.CarWars;
 
 [Command("cwsim", Description = "A game aid for Car Wars (sixth edition): builds, cards, dice, dashboards, images and simulated games.")]
-[Subcommand(typeof(CardsProgram), typeof(ListProgram), typeof(RollProgram), typeof(StatsProgram), typeof(TestProgram))]
+[Subcommand(typeof(BuildProgram), typeof(CardsProgram), typeof(ListProgram), typeof(RollProgram), typeof(RulesProgram), typeof(StatsProgram), typeof(TestProgram))]
 [HelpOption("-?|-h|--help")]
 public class Program
 {
@@ -46,6 +46,9 @@ Rules text on cards is always obfuscated: play with the real cards!
             .AddSingleton<DiceRoller>()
             .AddSingleton<CardBrowser>()
             .AddSingleton<CarBuilder>()
+            .AddSingleton<AutoBuild>()
+            .AddSingleton<Renderer>()
+            .AddSingleton<GameService>()
             .BuildServiceProvider();
 
         using var app = new CommandLineApplication<Program>(console);

@@ -27,5 +27,16 @@ public class GameSize
         Size = n <= 4 ? GameSizeType.Small : GameSizeType.Large,
     });
 
+    /// <summary>
+    /// Points of the cards; the armor is that of the smallest division the build points fit.
+    /// </summary>
+    public static GameSize Cost(IEnumerable<Card> cards)
+    {
+        Card[] all = cards.ToArray();
+        int build = all.Sum(o => o.BuildPointCost ?? 0);
+        GameSize division = Division.Values.FirstOrDefault(o => o.Build >= build) ?? Division[20];
+        return new GameSize { Armor = division.Armor, Build = build, Crew = all.Sum(o => o.CrewPointCost ?? 0), Size = division.Size };
+    }
+
     public override string ToString() => $"{Armor} AP, {Build} BP, {Crew} CP";
 }
