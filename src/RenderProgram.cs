@@ -48,13 +48,13 @@ public class RenderProgram : ConsoleCommand
 	/// </summary>
 	[Option("-o|--outdir <DIR>",
 		Description = "Output directory. Replacement tokens customize the path (e.g., " +
-			@"'-o ""cards/TL{tl}/{type}"" -f ""*""') when rendering cards:" + '\n' +
-			"\t{type} - Card type and subtype name" + '\n' +
-			"\t{set} - Card set name" + '\n' +
-			"\t{tl} - Tech Level number" + '\n' +
-			"\t{bp} - Build point cost number" + '\n' +
-			"\t{cp} - Crew point cost number" + '\n' +
-			"\t{durability} - Durability number" + '\n'
+			@"'-o ""cards/TL{tl}/{type}"" -f ""*""') when rendering cards:" + "\n" +
+			"\t{type} - Card type and subtype name" + "\n" +
+			"\t{set} - Card set name" + "\n" +
+			"\t{tl} - Tech Level number" + "\n" +
+			"\t{bp} - Build point cost number" + "\n" +
+			"\t{cp} - Crew point cost number" + "\n" +
+			"\t{durability} - Durability number" + "\n"
 	)]
 	public string? OutDir { get; set; }
 

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text;
+using McMaster.Extensions.CommandLineUtils.Conventions;
 using Microsoft.Extensions.DependencyInjection;
 using Jallalio.CarWars.Commands;
 using Jallalio.CarWars.Services;
@@ -7,7 +8,7 @@ using Jallalio.CarWars.Services;
 namespace Jallalio.CarWars;
 
 [Command("cwsim", Description = "A game aid for Car Wars (sixth edition): builds, cards, dice, dashboards, images and simulated games.")]
-[Subcommand(typeof(BuildProgram), typeof(CardsProgram), typeof(ListProgram), typeof(RollProgram), typeof(RulesProgram), typeof(StatsProgram), typeof(TestProgram))]
+[Subcommand(typeof(BuildProgram), typeof(CardsProgram), typeof(DashboardProgram), typeof(ListProgram), typeof(RenderProgram), typeof(RollProgram), typeof(RulesProgram), typeof(StatsProgram), typeof(TestProgram))]
 [HelpOption("-?|-h|--help")]
 public class Program
 {
@@ -52,9 +53,15 @@ Rules text on cards is always obfuscated: play with the real cards!
             .BuildServiceProvider();
 
         using var app = new CommandLineApplication<Program>(console);
-        app.Conventions.UseDefaultConventions().UseConstructorInjection(services);
         try
         {
+            // The default conventions, with the option attributes bound by CaseSensitiveOptionConvention.
+            app.Conventions
+               .AddConvention(new AttributeConvention()).UseCommandAttribute().UseVersionOptionFromMemberAttribute().UseVersionOptionAttribute()
+               .UseHelpOptionAttribute().AddConvention(new CaseSensitiveOptionConvention()).UseArgumentAttributes().UseSubcommandAttributes()
+               .SetAppNameFromEntryAssembly().SetRemainingArgsPropertyOnModel().SetSubcommandPropertyOnModel().SetParentPropertyOnModel()
+               .UseOnExecuteMethodFromModel().UseOnValidateMethodFromModel().UseOnValidationErrorMethodFromModel()
+               .UseConstructorInjection(services).UseDefaultHelpOption().UseCommandNameFromModelType();
             return app.Execute(args);
         }
         catch (Exception ex)

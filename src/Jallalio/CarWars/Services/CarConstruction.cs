@@ -47,7 +47,7 @@ public class CarConstruction
     public GameSize GetCost() => GameSize.Cost(Cards).X(o => Limit == null ? o : new GameSize { Armor = Limit.Armor, Build = o.Build, Crew = o.Crew, Size = Limit.Size });
 
     public string GetNameSuggestion() =>
-        $"{Cards.OrderByDescending(o => o.BuildPointCost ?? 0).FirstOrDefault()?.NameString ?? "Empty"} {GetCost().Build} BP";
+        $"{Cards.OrderByDescending(o => o.BuildPointCost ?? 0).FirstOrDefault()?.NameString ?? "Empty"} {GetCost().Build} BP".ToKebabForNonAlphaNumeric();
 
     public string GetLabelWithFallbackName() => Label ?? GetNameSuggestion();
 
