@@ -8,7 +8,7 @@ using Jallalio.CarWars.Services;
 namespace Jallalio.CarWars;
 
 [Command("cwsim", Description = "A game aid for Car Wars (sixth edition): builds, cards, dice, dashboards, images and simulated games.")]
-[Subcommand(typeof(BuildProgram), typeof(CardsProgram), typeof(DashboardProgram), typeof(ListProgram), typeof(RenderProgram), typeof(RollProgram), typeof(RulesProgram), typeof(StatsProgram), typeof(TestProgram))]
+[Subcommand(typeof(BuildProgram), typeof(CardsProgram), typeof(DashboardProgram), typeof(ListProgram), typeof(RenderProgram), typeof(RollProgram), typeof(RulesProgram), typeof(SimProgram), typeof(StatsProgram), typeof(TestProgram))]
 [HelpOption("-?|-h|--help")]
 public class Program
 {
@@ -49,6 +49,7 @@ Rules text on cards is always obfuscated: play with the real cards!
             .AddSingleton<CarBuilder>()
             .AddSingleton<AutoBuild>()
             .AddSingleton<Renderer>()
+            .AddSingleton<MarkdownLogger>()
             .AddSingleton<GameService>()
             .BuildServiceProvider();
 

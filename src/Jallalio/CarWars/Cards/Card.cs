@@ -1,4 +1,5 @@
 using System.Text;
+using Jallalio.CarWars.Simulation;
 
 namespace Jallalio.CarWars.Cards;
 
@@ -8,7 +9,7 @@ namespace Jallalio.CarWars.Cards;
 public record CardData(CardSet Set, string Name, string Title, CardType Type, CardSubtype? Sub = null, int TL = 0,
                        TechCapabilities Cap = TechCapabilities.None, int? BP = null, int? CP = null, int? Dur = null, int N = 1,
                        Restriction[]? R = null, string? Dice = null, int Plus = 0, string? Fx = null, int Armor = 0,
-                       bool Inc = false, bool Extra = false);
+                       int Def = 0, int Atk = 0, bool Inc = false, bool Extra = false);
 
 public class Card
 {
@@ -66,6 +67,17 @@ public class Card
         }
         return text.ToString().TrimEnd();
     }
+
+    /// <summary>
+    /// What the card does in a phase of the round: extra armor when the cars are readied, extra
+    /// defence and attack dice in combat.
+    /// </summary>
+    public CardRules GetRules(RoundSequence sequence, Car? car) => sequence switch
+    {
+        RoundSequence.ModificationsAndFinance => new CardRules(ExtraArmor: Data.Armor),
+        RoundSequence.Combat => new CardRules(ExtraDefenseDice: Data.Def, ExtraAttackDice: Data.Atk),
+        _ => CardRules.None,
+    };
 
     /// <summary>
     /// Lines a weapon adds to its card.
