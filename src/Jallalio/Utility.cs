@@ -50,11 +50,11 @@ public static class Utility
             .ToArray();
         var (outerV, innerV, outerH, innerH) = Lines(border);
         bool clear = border == Border.Clear;
-        const string gap = " ";
 
+        // The fill is the space between columns: ' ' in text lines, the rule's line in rules.
         string Line(IList<string> cells, char fill, char left, char mid, char right)
         {
-            string g = fill == ' ' ? gap : new string(fill, gap.Length);
+            string g = $"{fill}";
             string sep = innerV ? g + (clear ? ' ' : mid) + g : g;
             string body = string.Join(sep, cells);
             return outerV ? (clear ? ' ' : left) + g + body + g + (clear ? ' ' : right) : body;

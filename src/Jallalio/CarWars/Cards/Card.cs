@@ -45,8 +45,6 @@ public class Card
     public string TypeString => Type.ToDisplayValue() + Subtype?.X(o => $" ({o.ToDisplayValue()})");
     public string CostString => string.Join(" ", new[] { BuildPointCost?.X(o => $"{o} BP"), CrewPointCost?.X(o => $"{o} CP") }.WhereNotNull());
 
-    public override string ToString() => $"{Id}";
-
     /// <summary>
     /// Text that reads like a paragraph of rules, made from the card's Id so it is always the same.
     /// </summary>
