@@ -48,7 +48,7 @@ public class AutoBuild
                 throw new FormatException($"Bad weight \"{o}\": expected <ID>:<WEIGHT> or <TECHLEVEL>:<WEIGHT>.");
             string pattern = o[..at];
             var level = Regex.Match(pattern, @"^TL(\d+)$", RegexOptions.IgnoreCase);
-            var id = new Regex("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+            Regex id = CardBrowser.ToPattern(pattern);
             Func<Card, bool> matches = level.Success ? c => (int)c.TechLevel == int.Parse(level.Groups[1].Value) : c => id.IsMatch(c.Id.Value);
             return (matches, weight);
         })

@@ -67,8 +67,14 @@ public class CardBrowser
 
     private static Regex[] Patterns(IEnumerable<string>? patterns) => (patterns ?? [])
         .SelectMany(o => o.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        .Select(o => new Regex("^" + Regex.Escape(o).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase))
+        .Select(ToPattern)
         .ToArray();
+
+    /// <summary>
+    /// An id pattern with wildcards * and ?, matched whole and ignoring case.
+    /// </summary>
+    internal static Regex ToPattern(string pattern) =>
+        new("^" + Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Include and exclude patterns (wildcards * and ?, split on ;), exclusions winning. Cards with
