@@ -386,6 +386,7 @@ public class BuildProgram : ConsoleCommand
 
 			switch (o?.ToUpperInvariant())
 			{
+				case null:
 				case "Q":
 					exit = true;
 					break;

@@ -135,7 +135,7 @@ Load a TCWD dashboard state (e.g., tcwd00000000r00z).
                 Out(dashboard.ToDisplayString() ?? "");
                 // Input is upper-cased, so lower-case keys also work; unknown input and the
                 // bracketed side keys shown in parentheses match only their own letters, and
-                // anything else just redraws the dashboard.
+                // anything else just redraws the dashboard; no answer (or end of input) quits.
                 var action = Prompt.GetString($"{new[] { "[S]peed [T]ires [P]ower [A]rmor ([F]ront [B]ack [L]eft [R]ight) | [I]mage | [Q]uit" }.Join().WrapBorder(Border.Box, default, ":Actions")}{Environment.NewLine}:")?.ToUpperInvariant(); 
                 switch (action)
                 {
@@ -179,6 +179,7 @@ Load a TCWD dashboard state (e.g., tcwd00000000r00z).
                         // their command-line options.
                         dashboard.PowerPlant = (PowerPlantLevel) (byte) MathUtility.Bound(Prompt.GetInt("Power [0-10]:"), 0, 10);
                         break;
+                    case null:
                     case "Q" :
                         exit = true;
                         break;

@@ -242,10 +242,10 @@ public partial class ListProgram : ConsoleCommand
 
         if (Points)
         {
-            // Totals come from the unsorted filtered set, not `cards`, so the --incomplete
-            // restriction is ignored here; each ID is repeated NumberPerColor times so multi-copy
+            // Totals come from the listed `cards`, so the --incomplete restriction applies here
+            // too; each ID is repeated NumberPerColor times so multi-copy
             // cards count once per copy, e.g. a card with NumberPerColor 2 adds its ID twice.
-            GameSize size = Builder.GetBuildPointCount(Cards.SelectMany(o => Enumerable.Repeat(o.Id, o.NumberPerColor)));
+            GameSize size = Builder.GetBuildPointCount(cards.SelectMany(o => Enumerable.Repeat(o.Id, o.NumberPerColor)));
             Out($"Total Cost: {size.Build} BP, {size.Crew} CP");
         }
     }

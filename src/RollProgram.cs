@@ -127,6 +127,7 @@ public class RollProgram
                         Out();
                         OutProbability(request, result.DiceSet, target ?? IconCount.None);
                         break;
+                    case null:
                     case "Q":
                         end = true;
                         break;

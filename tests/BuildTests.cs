@@ -47,6 +47,8 @@ public class BuildTests
         Assert.Contains("F: Machine Gun", Cli.Out("build", "-l", token, "-a", "-as", "-ab"));
         Assert.Contains("TL1", Cli.Out("build", "-l", token, "-t", "-td", "basic"));
         Assert.Contains("\"My Car\"", Cli.Out("build", "-l", token, "-n", "My Car"));
+        string named = Token(Cli.Out("build", "-l", token, "-n", "Road Hog", "-oo"));
+        Assert.Contains("\"Road-Hog\"", Cli.Out("build", "-l", named));
     }
 
     [Fact]
@@ -81,34 +83,20 @@ public class BuildTests
     {
         string token = Token(Cli.Out("build", "--sbb16", "-oo"));
         Assert.Contains("2x FLAMETHROWER", Cli.Out("rules", "-l", token));
-        var (code, _, error) = Cli.Run(null, "rules", "-l", "tcwbxxxxrbez");
+        var (code, _, error) = Cli.Run(null, "rules", "-l", token.Replace("e29e", "e29f"));
         Assert.Equal(1, code);
         Assert.Contains("fails its check", error);
     }
 
     [Fact]
-    public void TokenRoundTripKeepsSidesSidelessCardsAndName()
+    public void HelpExampleTokenIsTheEmptyBuild()
     {
-        var cc = new CarConstruction();
-        cc.Add(Sides.Front, C("Core.MachineGun"));
-        cc.Add(Sides.Right, C("Core.Laser"));
-        cc.Add(Sides.Rear, C("Drop.Mines"));
-        cc.Add(Sides.Left, C("Core.Flamethrower"));
-        cc.Add(Sides.None, C("Core.Driver"));
-        cc.SetName("Road Hog");
-        CarConstruction back = Builder.ParseToken(cc.ToToken());
-        Assert.Equal(cc.Sorted(), back.Sorted());
-        Assert.Equal("Road-Hog", back.Label);
-        Assert.Equal(cc.ToToken(), back.ToToken());
+        Assert.Equal("tcwbxxxxrbez", Token(Cli.Out("build", "-l", "tcwbxxxxrbez", "-oo")));
     }
 
     [Fact]
-    public void WrongCheckUnknownCodeAndMalformedTokenAreRejected()
+    public void UnknownCodeAndMalformedTokenAreRejected()
     {
-        var cc = new CarConstruction();
-        cc.Add(Sides.Front, C("Core.MachineGun"));
-        string token = cc.ToToken();
-        Assert.Contains("fails its check", Assert.Throws<FormatException>(() => Builder.ParseToken(token.Replace("e29e", "e29f"))).Message);
         string unknown = "tcwb0000xxxxr" + CarConstruction.Check("0000xxxx") + "z";
         Assert.Contains("unknown card code \"0000\"", Assert.Throws<FormatException>(() => Builder.ParseToken(unknown)).Message);
         Assert.Contains("Malformed", Assert.Throws<FormatException>(() => Builder.ParseToken("tcwbxxr00z")).Message);
@@ -126,6 +114,14 @@ public class BuildTests
         Assert.Equal(3, two!.Count());
         Assert.Contains("limit of 2", two!.Last());
         Assert.Equal(3, cc.Cards.Count());
+    }
+
+    [Fact]
+    public void IgnoringTheColorLimitLiftsItForWeaponsOnly()
+    {
+        string output = Cli.Out("build", "-g", "-d", "8", "-xc", "-f", "Core.MachineGun;Core.Driver", "-a", "--seed", "1");
+        Assert.Single(Regex.Matches(output, "Driver "));
+        Assert.True(Regex.Matches(output, "Machine Gun").Count > 3);
     }
 
     [Fact]

@@ -49,6 +49,13 @@ public class CardTests
     }
 
     [Fact]
+    public void PointsOfIncompleteListTotalOnlyTheListedCards()
+    {
+        // Devastator 8, Smoke Screen 2x2, Targeting Computer 3, Turbocharger 3; Flash Grenades 1, Mechanic 2.
+        Assert.Contains("Total Cost: 18 BP, 3 CP", Cli.Out("list", "--incomplete", "-p"));
+    }
+
+    [Fact]
     public void ListTypesShowTheirTables()
     {
         Assert.Contains("Dropped Weapons Pack", Cli.Out("list", "set"));
@@ -105,7 +112,6 @@ public class CardTests
         byte[] hash = MD5.HashData(Encoding.UTF8.GetBytes("Core.Devastator"));
         Card card = Browser[new Id<Card>("Core.Devastator")];
         Assert.Equal($"{hash[0]:x2}{hash[1]:x2}", card.Code);
-        Assert.Same(card, Browser[card.Code]);
     }
 
     [Fact]

@@ -33,7 +33,10 @@ public class ImageTests
         string laser = Directory.GetFiles(Path.Combine(dir, "TL5", "Weapon (Laser)")).Single();
         Assert.Matches(@"Core\.Laser\.[0-9a-f]{4}\.png$", laser);
         using (var card = Image.Load(laser))
+        {
             Assert.Equal((16 + 8 * 30, 16 + 14 * 6), (card.Width, card.Height));
+            Assert.Equal("Core.Laser", card.Metadata.ExifProfile!.GetValue(ExifTag.ImageDescription)!.Value);
+        }
         Assert.Single(Directory.GetFiles(Path.Combine(dir, "TL2", "Weapon (Dropped)")));
         Cli.Out("render", "-o", dir);
         Assert.True(File.Exists(Path.Combine(dir, "!Jallalio.CarWars.png")));

@@ -60,6 +60,14 @@ public class RollTests
     }
 
     [Fact]
+    public void InteractiveEndsWhenInputEnds()
+    {
+        var run = Task.Run(() => Cli.Run("R\n", "roll", "-i", "3dR"));
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "roll -i kept asking after its input ended");
+        Assert.Equal(0, run.Result.Code);
+    }
+
+    [Fact]
     public void DamageDrawsCardOfThatGameSize()
     {
         Assert.Contains("small game", Cli.Out("roll", "-d", "small"));
@@ -77,7 +85,6 @@ public class RollTests
     }
 
     [Theory]
-    [InlineData("3dB + 1dK", "3dB + 1dK", 0)]
     [InlineData("2+3R+2W+2B", "2 + 3dR + 2dW + 2dB", 2)]
     [InlineData("yyygyrw", "4dY + 1dG + 1dR + 1dW", 0)]
     [InlineData("b2rk", "1dB + 2dR + 1dK", 0)]

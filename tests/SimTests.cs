@@ -93,10 +93,13 @@ public class SimTests
         Assert.Equal((ArmorLevel)1, car.Dashboard.LeftArmor);
         Assert.Equal((ArmorLevel)4, car.Dashboard.FrontArmor);
         Assert.Equal((PowerPlantLevel)10, car.Dashboard.PowerPlant);
-        // Two through: a structure card takes one, the power plant the other and a card's losses.
+        // Two through: a structure card takes one, the power plant the other and the losses of
+        // the card that this seed draws (Blowout: 2 tires, 1 speed).
+        car.Dashboard.Speed = (SpeedLevel)3;
+        Static<Random>.Init(() => new Random(3));
         service.Damage(car, Sides.Left, 3);
         Assert.Equal((ArmorLevel)0, car.Dashboard.LeftArmor);
-        Assert.InRange((int)car.Dashboard.PowerPlant, 7, 9);
+        Assert.Equal(((PowerPlantLevel)9, (TiresLevel)8, (SpeedLevel)2), (car.Dashboard.PowerPlant, car.Dashboard.Tires, car.Dashboard.Speed));
     }
 
     [Fact]

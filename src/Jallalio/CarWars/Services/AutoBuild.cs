@@ -85,7 +85,7 @@ public class AutoBuild
             Sides[] Places(Card card) => Builder.AllowedSides(card).Where(o => !IsBinderBuild || BinderBuild.HasRoom(cc.Entries.Select(e => e.Key), o)).ToArray();
             Card? pick = weights.Keys
                 .Where(o => (o.BuildPointCost ?? 0) <= size.Build - cost.Build && (o.CrewPointCost ?? 0) <= size.Crew - cost.Crew)
-                .Where(o => IgnoreNumberPerColorLimit || cc.Cards.Count(c => c.Id == o.Id) < o.NumberPerColor)
+                .Where(o => (IgnoreNumberPerColorLimit && o.Type == CardType.Weapon) || cc.Cards.Count(c => c.Id == o.Id) < o.NumberPerColor)
                 .Where(o => Places(o).Length > 0)
                 .RandomElementByWeight(o => weights[o]);
             if (pick == null) break;

@@ -61,13 +61,17 @@ public class CarConstruction
         return $"tcwb{body}r{Check(body)}z{name?.ToKebabForNonAlphaNumeric()}";
     }
 
-    internal static string Check(string body) => Convert.ToHexStringLower(StringUtility.ToMD5Hash(body), 0, 1);
+    // CRC-8 (polynomial 0xD5) of the body: every single mistyped character changes it, and the
+    // empty build "xxxx" checks as "be".
+    internal static string Check(string body) =>
+        $"{body.Aggregate(0, (crc, c) => Enumerable.Range(0, 8).Aggregate(crc ^ c, (r, _) => ((r << 1) ^ ((r & 0x80) != 0 ? 0xD5 : 0)) & 0xFF)):x2}";
 
     internal static readonly Regex TokenPattern = new("^tcwb([0-9a-fx]*)r([0-9a-f]{2})z([A-Za-z0-9-]*)$", RegexOptions.IgnoreCase);
 
     public string ToToken() => ToToken(Sorted(), Label);
 
-    public string ToTokenWithFallbackName() => ToToken(Sorted(), GetLabelWithFallbackName());
+    // An empty build gets no made-up name: its token is the help's example, tcwbxxxxrbez.
+    public string ToTokenWithFallbackName() => ToToken(Sorted(), entries.Count == 0 ? Label : GetLabelWithFallbackName());
 
     public string ToTokenFileNameSansExtension() => GetLabelWithFallbackName().ToKebabForNonAlphaNumeric();
 

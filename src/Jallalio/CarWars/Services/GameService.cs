@@ -159,8 +159,9 @@ public class GameService
     }
 
     /// <summary>
-    /// The side's armor takes the damage first; what gets past it hits the power plant and draws
-    /// an internal damage card, unless a structure card with durability left takes the card.
+    /// The side's armor takes the damage first; of what gets past it, a structure card with
+    /// durability left absorbs one point, and the rest hits the power plant and draws an internal
+    /// damage card.
     /// </summary>
     internal void Damage(Car car, Sides side, int damage)
     {

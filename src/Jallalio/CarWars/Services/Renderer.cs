@@ -8,8 +8,8 @@ namespace Jallalio.CarWars.Services;
 
 /// <summary>
 /// Draws the text displays into PNG images (JPEG when the path ends in .jpg), with a small pixel
-/// font kept here and box-drawing characters drawn as lines. The build's token and name go into
-/// the EXIF metadata.
+/// font kept here and box-drawing characters drawn as lines. The build's token and name (a card's
+/// Id for both) go into the EXIF metadata.
 /// </summary>
 public class Renderer
 {
@@ -32,7 +32,7 @@ public class Renderer
     }
 
     public void Render(CarConstruction cc, bool detail, TechDisplay techDisplay, bool code, bool label, Color? background, string path) =>
-        Save(Header(cc, label).Append(Builder.ToTextDisplay(cc, detail, techDisplay, code)).Append("").Append(cc.ToTokenWithFallbackName()), Color.Black, background, path, cc);
+        Save(Header(cc, label).Append(Builder.ToTextDisplay(cc, detail, techDisplay, code)).Append("").Append(cc.ToTokenWithFallbackName()), Color.Black, background, path, Exif(cc));
 
     /// <summary>
     /// The binder layout; a build that does not fit a binder is drawn as cards.
@@ -46,19 +46,21 @@ public class Renderer
             return;
         }
         var rows = build.Slots().Chunk(4).Select(o => o.Select(s => Builder.ToCardDisplay(build[s.Position], s.Kind.Side, detail, techDisplay, false)));
-        Save(Header(cc, label).Concat(rows.ToTable().ToCellLines(true)).Append("").Append(cc.ToTokenWithFallbackName()), Color.Black, background, path, cc);
+        Save(Header(cc, label).Concat(rows.ToTable().ToCellLines(true)).Append("").Append(cc.ToTokenWithFallbackName()), Color.Black, background, path, Exif(cc));
     }
 
     public void Render(Card card, bool detail, TechDisplay techDisplay, bool code, string path, Color? background) =>
-        Save([card.ToTextCard(detail, techDisplay, code).WrapBorder()], Color.Black, background, path, null);
+        Save([card.ToTextCard(detail, techDisplay, code).WrapBorder()], Color.Black, background, path, (card.Id.Value, card.Id.Value));
 
     public void Render(Dashboard dashboard, string color6, string path) =>
         Save([dashboard.ToDisplayString()], Color.ParseHex(color6), null, path, null);
 
+    private static (string Token, string Name) Exif(CarConstruction cc) => (cc.ToTokenWithFallbackName(), cc.GetLabelWithFallbackName());
+
     private static IEnumerable<string> Header(CarConstruction cc, bool label) =>
         label ? [$"\"{cc.GetLabelWithFallbackName()}\" {cc.GetCost()}", ""] : [];
 
-    private static void Save(IEnumerable<string> text, Color ink, Color? background, string path, CarConstruction? cc)
+    private static void Save(IEnumerable<string> text, Color ink, Color? background, string path, (string Token, string Name)? exif)
     {
         string[] lines = text.SelectMany(o => o.Replace("\r", "").Split('\n')).ToArray();
         bool jpeg = path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase);
@@ -76,11 +78,11 @@ public class Renderer
             for (int col = 0; col < lines[row].Length; col++)
                 Draw(lines[row][col], Margin + col * CellWidth, Margin + row * CellHeight, Fill);
 
-        if (cc != null)
+        if (exif is (string token, string name))
         {
             image.Metadata.ExifProfile = new ExifProfile();
-            image.Metadata.ExifProfile.SetValue(ExifTag.ImageDescription, cc.ToTokenWithFallbackName());
-            image.Metadata.ExifProfile.SetValue(ExifTag.DocumentName, cc.GetLabelWithFallbackName());
+            image.Metadata.ExifProfile.SetValue(ExifTag.ImageDescription, token);
+            image.Metadata.ExifProfile.SetValue(ExifTag.DocumentName, name);
             image.Metadata.ExifProfile.SetValue(ExifTag.Software, "cwsim");
         }
         if (Path.GetDirectoryName(Path.GetFullPath(path)) is string dir) Directory.CreateDirectory(dir);
