@@ -60,11 +60,11 @@ public class RollTests
     }
 
     [Fact]
-    public void InteractiveEndsWhenInputEnds()
+    public async Task InteractiveEndsWhenInputEnds()
     {
-        var run = Task.Run(() => Cli.Run("R\n", "roll", "-i", "3dR"));
-        Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "roll -i kept asking after its input ended");
-        Assert.Equal(0, run.Result.Code);
+        // Without an end, roll -i keeps asking and this times out.
+        var (code, _, _) = await Task.Run(() => Cli.Run("R\n", "roll", "-i", "3dR")).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, code);
     }
 
     [Fact]
