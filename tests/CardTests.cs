@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using Jallalio.CarWars;
@@ -88,7 +89,16 @@ public class CardTests
     [Fact]
     public void TestPrintsMetricsAndSampleWithoutWindow()
     {
-        string output = Cli.Out("test", "--seed", "3");
+        // Run apart, with no terminal and no TERM, so the console reports a window width of 0.
+        var start = new ProcessStartInfo("dotnet", [typeof(Program).Assembly.Location, "test", "--seed", "3"])
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+        };
+        start.Environment.Remove("TERM");
+        using Process process = Process.Start(start)!;
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, process.StandardError.ReadToEnd());
         Assert.Contains("4x26: Core.AceDriver", output);
         Assert.Contains(" BP", output);
     }

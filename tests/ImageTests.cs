@@ -56,7 +56,7 @@ public class ImageTests
     }
 
     [Fact]
-    public void DashboardShowsSetsAndSavesValues()
+    public async Task DashboardShowsSetsAndSavesValues()
     {
         string dir = BuildTests.TempDir();
         string file = Path.Combine(dir, "dash.png");
@@ -67,6 +67,9 @@ public class ImageTests
         Assert.Contains("[3]", Cli.Out("dashboard", "-l", "tcwd00000000r00z", "-S", "3"));
         var (_, interactive, _) = Cli.Run("S\n4\nT\n20\nP\n3\nA\n9\nF\n2\nI\nQ\n", "dashboard", "-i", "-o", file);
         Assert.Contains("tcwd32999a40r", interactive);
+        // End of input at a number prompt keeps the level; without that the prompt asks forever.
+        var (code, _, _) = await Task.Run(() => Cli.Run("S\n", "dashboard", "-i")).WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, code);
     }
 
     [Fact]
