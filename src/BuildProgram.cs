@@ -196,9 +196,8 @@ public class BuildProgram : ConsoleCommand
 			if (i > 0 && i <= cards.Length)
 			{
 				var c = cards[i - 1];
-				var n = Utility.WrapBorder(c.ToTextCard(true, TechDisplay, Code), Border.Box);
 				Out();
-				Out(n);
+				Out(Utility.WrapBorder(c.ToTextCard(true, TechDisplay, Code), Border.Box));
 
 				if (Prompt.GetYesNo("Confirm:", true))
 				{
@@ -517,8 +516,7 @@ public class BuildProgram : ConsoleCommand
 
 		// Out-of-range divisions are clamped to 1-20. Armor is always clamped to 0-12, while an
 		// override for Build or Crew is taken unbounded.
-		GameSize g1 = GameSize.Division[MathUtility.Bound(g ?? 4, 1, 20)];
-		return g1.X(o => new GameSize()
+		return GameSize.Division[MathUtility.Bound(g ?? 4, 1, 20)].X(o => new GameSize()
 		{
 			Armor = MathUtility.Bound(TargetArmorPoint ?? o.Armor, 0, 12),
 			Build = TargetBuildPoint ?? o.Build,
@@ -648,8 +646,6 @@ public class BuildProgram : ConsoleCommand
 			LoadBuild = CarConstruction.TokensFromFile(LoadBuild).FirstOrDefault() ?? LoadBuild;
 		}
 
-		cc = null!;
-
 		// The order sets precedence: --sbb16 beats --load, which beats --generate, so --generate
 		// is ignored whenever a build is loaded.
 		if (Example)
@@ -707,7 +703,6 @@ public class BuildProgram : ConsoleCommand
 			}
 			else if (Interactive)
 			{
-				cc ??= new CarConstruction();
 				// Limit is cleared before editing, so the interactive session runs without it.
 				cc.Limit = null;
 				await PromptBuild(cc);

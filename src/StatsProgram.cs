@@ -176,8 +176,7 @@ public class StatsProgram : ConsoleCommand
 		var requests = DiceBag(1).Where(o => o.TotalDice <= 8).ToArray();
 		Out($"{requests.Length}");
 
-		Icon<Statistics> func(RollRequest o) => o.GetStatistics();
-		OutResultTable(requests, func);
+		OutResultTable(requests, o => o.GetStatistics());
 	}
 
 	void OutResultTable(RollRequest[] requests, Func<RollRequest, Icon<Statistics>> stats)
