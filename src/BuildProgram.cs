@@ -338,13 +338,13 @@ public class BuildProgram : ConsoleCommand
 	private T? PromptIndex<T> (T[] options, Func<T, string[]>? display = null)
 		where T : struct
 	{
-		string sideDisplay = Utility.ToCell(Utility.ToTable(Utility.Join(
+		string optionDisplay = Utility.ToCell(Utility.ToTable(Utility.Join(
 			Utility.ToCellLines(Utility
 				.ToTable(options.Select((o, i) => new[] { $"[{i + 1}]" }
 				.Concat(display?.Invoke(o) ?? new[] { $"{o}" }))), true, Border.NoVertical)
 			)), true, Border.MinimalBox);
 
-		string prompt = $"{sideDisplay}{Environment.NewLine}[1]{(options.Length > 1 ? $"-[{options.Length}]" : "")} or [0] to cancel{Environment.NewLine}:";
+		string prompt = $"{optionDisplay}{Environment.NewLine}[1]{(options.Length > 1 ? $"-[{options.Length}]" : "")} or [0] to cancel{Environment.NewLine}:";
 
 		Out();
 		var n = Prompt.GetInt(prompt, 0);
@@ -378,12 +378,12 @@ public class BuildProgram : ConsoleCommand
 
 			Out();
 
-			var o = Prompt.GetString(Utility.WrapBorder(
+			var action = Prompt.GetString(Utility.WrapBorder(
 					Utility.Join(
 						"[A]dd / [D]elete | [C]ards [T]able [R]ules | [S]ave [I]mage | [G]en | [Q]uit")
 					, Border.Box, aside: ":Actions") + Environment.NewLine + ":");
 
-			switch (o?.ToUpperInvariant())
+			switch (action?.ToUpperInvariant())
 			{
 				case null:
 				case "Q":
@@ -420,10 +420,10 @@ public class BuildProgram : ConsoleCommand
 				case "C":
 				{
 					var build = IsBinderBuild ? cc.ToBinderBuild() : null;
-					// Upper-case input asks for card detail; because o has been matched against
-					// "C", it is known to be non-null and non-empty.
-					if (build != null) Render(build, char.IsUpper(o![0]));
-					else RenderCards(cc, char.IsUpper(o![0]));
+					// Upper-case input asks for card detail; because action has been matched
+					// against "C", it is known to be non-null and non-empty.
+					if (build != null) Render(build, char.IsUpper(action![0]));
+					else RenderCards(cc, char.IsUpper(action![0]));
 					renderReminder = false;
 					break;
 				}

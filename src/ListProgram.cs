@@ -187,11 +187,11 @@ public partial class ListProgram : ConsoleCommand
     private void DisplayDamage()
     {
         // One block per game size, with that game's internal damage cards laid out three to a row.
-        foreach (IGrouping<GameSizeType, InternalDamageCard> i in InternalDamageCard.Cards.GroupBy(o => o.GameSize))
+        foreach (IGrouping<GameSizeType, InternalDamageCard> game in InternalDamageCard.Cards.GroupBy(o => o.GameSize))
         {
-            Out(i.Key.ToDisplayValue().ToUpperTitle() ?? "");
+            Out(game.Key.ToDisplayValue().ToUpperTitle() ?? "");
             Out(
-                i.Select(o => o.ToTextCard()).Chunk(3)
+                game.Select(o => o.ToTextCard()).Chunk(3)
                 .ToTable()
             );
         }
@@ -287,7 +287,7 @@ public partial class ListProgram : ConsoleCommand
                 $"\"{o.Key.ToNameValue()}\" ({o.Key:D})",
                 $"{o.Key.ToDisplayValue()?.ToUpperTitle() ?? ""}",
                 $"{o.Count()}",
-                o.Sum(oo => oo.NumberPerColor).X((o1) => $"{o1 * 4} ({o1} per color)") ?? ""
+                o.Sum(oo => oo.NumberPerColor).X(perColor => $"{perColor * 4} ({perColor} per color)") ?? ""
 
               })
             .ToTable();

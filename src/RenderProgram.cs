@@ -129,7 +129,7 @@ public class RenderProgram : ConsoleCommand
 	public TechDisplay TechDisplay { get; set; }
 
 	/// <summary>
-	/// Shows glyph codes.
+	/// Shows card codes.
 	/// </summary>
 	[Option("-c|--code",
 		Description = "Show build identifier codes for cards. Simple internal code used to uniquely identify " +

@@ -160,8 +160,8 @@ public class RollProgram
                           && indexSeq.IsBetween(1, request.TotalDice))
                         {
                             // The prompt counts dice from 1, but the set indexes them from 0.
-                            DiceSet toggled2 = result.DiceSet.ToggleReRoll(indexSeq - 1);
-                            result = new RollResult { DiceSet = toggled2, IconCount = DiceRoller.GetIconCount(request, toggled2) };
+                            DiceSet toggledDie = result.DiceSet.ToggleReRoll(indexSeq - 1);
+                            result = new RollResult { DiceSet = toggledDie, IconCount = DiceRoller.GetIconCount(request, toggledDie) };
                             Out(request, result);
                         }
                         break;

@@ -32,12 +32,12 @@ public class TestProgram : ConsoleCommand
 	protected override Task RunAsync()
 	{
 		// Largest layouts first, by height then width, with id breaking ties.
-		foreach (var test in Browser.TextCardCellMetrics(Detail, TechDisplay, Code)
+		foreach (var metrics in Browser.TextCardCellMetrics(Detail, TechDisplay, Code)
 			.OrderByDescending(o => o.height)
 			.ThenByDescending(o => o.maxWidth)
 			.ThenBy(o => o.id))
 		{
-			Out($"{test.height}x{test.maxWidth}: {test.id}");
+			Out($"{metrics.height}x{metrics.maxWidth}: {metrics.id}");
 		}
 
 		const int CARD_WIDTH = 30;

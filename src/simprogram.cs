@@ -327,7 +327,7 @@ public class SimProgram(GameService service,
       {
          // Cards granting extra armor during modifications and finance add on top of the shared
          // lead armor, so the sum can exceed 12 before the cast to ArmorLevel.
-         var armorUp = car.State.AllCards().Sum(_ => _.Value.Card.GetRules(RoundSequence.ModificationsAndFinance, null)
+         var armorUp = car.State.AllCards().Sum(o => o.Value.Card.GetRules(RoundSequence.ModificationsAndFinance, null)
                                                        .ExtraArmor);
          var bankArmor = (ArmorLevel)(leadArmor + armorUp);
          car.Dashboard.FrontArmor = bankArmor;
