@@ -146,40 +146,40 @@ Load a TCWD dashboard state (e.g., tcwd00000000r00z).
                             "dashboard.png");
                         break;
                     case "A" :
-                        // Input is clamped to 0-12 before the byte cast, so out-of-range numbers
-                        // become the nearest limit instead of wrapping.
+                        // Input is clamped to 0-12, so out-of-range numbers become the nearest
+                        // limit.
                         // Each prompt defaults to the current level (front armor here), so an
                         // empty answer or end of input keeps it instead of asking forever.
-                        ArmorLevel armor = (ArmorLevel) (byte) MathUtility.Bound(Prompt.GetInt("All Armor [0-12]:", (int) dashboard.FrontArmor), 0, 12);
+                        ArmorLevel armor = (ArmorLevel) MathUtility.Bound(Prompt.GetInt("All Armor [0-12]:", (int) dashboard.FrontArmor), 0, 12);
                         dashboard.FrontArmor = armor;
                         dashboard.BackArmor = armor;
                         dashboard.LeftArmor = armor;
                         dashboard.RightArmor = armor;
                         break;
                     case "F" :
-                        dashboard.FrontArmor = (ArmorLevel) (byte) MathUtility.Bound(Prompt.GetInt("Front Armor [0-12]:", (int) dashboard.FrontArmor), 0, 12);
+                        dashboard.FrontArmor = (ArmorLevel) MathUtility.Bound(Prompt.GetInt("Front Armor [0-12]:", (int) dashboard.FrontArmor), 0, 12);
                         break;
                     case "B" :
-                        dashboard.BackArmor = (ArmorLevel) (byte) MathUtility.Bound(Prompt.GetInt("Back Armor [0-12]:", (int) dashboard.BackArmor), 0, 12);
+                        dashboard.BackArmor = (ArmorLevel) MathUtility.Bound(Prompt.GetInt("Back Armor [0-12]:", (int) dashboard.BackArmor), 0, 12);
                         break;
                     case "L" :
-                        dashboard.LeftArmor = (ArmorLevel) (byte) MathUtility.Bound(Prompt.GetInt("Left Armor [0-12]:", (int) dashboard.LeftArmor), 0, 12);
+                        dashboard.LeftArmor = (ArmorLevel) MathUtility.Bound(Prompt.GetInt("Left Armor [0-12]:", (int) dashboard.LeftArmor), 0, 12);
                         break;
                     case "R" :
-                        dashboard.RightArmor = (ArmorLevel) (byte) MathUtility.Bound(Prompt.GetInt("Right Armor [0-12]:", (int) dashboard.RightArmor), 0, 12);
+                        dashboard.RightArmor = (ArmorLevel) MathUtility.Bound(Prompt.GetInt("Right Armor [0-12]:", (int) dashboard.RightArmor), 0, 12);
                         break;
                     case "T" :
-                        dashboard.Tires = (TiresLevel) (byte) MathUtility.Bound(Prompt.GetInt("Tires [0-10]:", (int) dashboard.Tires), 0, 10);
+                        dashboard.Tires = (TiresLevel) MathUtility.Bound(Prompt.GetInt("Tires [0-10]:", (int) dashboard.Tires), 0, 10);
                         break;
                     case "S" :
-                        // The lower bound is -1 rather than the prompted 0, and the cast is to
-                        // sbyte, so -1 stays negative and can select the reverse speed level.
-                        dashboard.Speed = (SpeedLevel) (sbyte) MathUtility.Bound(Prompt.GetInt("Speed [0-5]:", (int) dashboard.Speed), -1, 5);
+                        // The lower bound is -1 rather than the prompted 0, so -1 can select the
+                        // reverse speed level.
+                        dashboard.Speed = (SpeedLevel) MathUtility.Bound(Prompt.GetInt("Speed [0-5]:", (int) dashboard.Speed), -1, 5);
                         break;
                     case "P" :
                         // Power and tires are clamped to 0-10, matching the values allowed for
                         // their command-line options.
-                        dashboard.PowerPlant = (PowerPlantLevel) (byte) MathUtility.Bound(Prompt.GetInt("Power [0-10]:", (int) dashboard.PowerPlant), 0, 10);
+                        dashboard.PowerPlant = (PowerPlantLevel) MathUtility.Bound(Prompt.GetInt("Power [0-10]:", (int) dashboard.PowerPlant), 0, 10);
                         break;
                     case null:
                     case "Q" :
